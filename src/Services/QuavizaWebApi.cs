@@ -20,7 +20,7 @@ namespace AlveNex.Services
     public class QuavizaWebApi
     {
         #region Static
-        private static string apiHost = @"https://adminapi.itemcatalog.example";
+        private static string apiHost = Environment.GetEnvironmentVariable("QUAVIZA_API_HOST") ?? @"https://adminapi.itemcatalog.example";
         #endregion
 
         #region Ctor
