@@ -105,11 +105,11 @@ namespace AlveNex
                             return;
                         }
 
-                        // Convert.ToDecimal throws on text that is not a number, including an
-                        // empty quantity field, and the catch shows the generic error alert
+                        // decimal.Parse throws on text that is not a number, including an empty
+                        // or untouched quantity field, and the catch shows the generic error alert
                         // instead. It parses with the device's current culture, so the decimal
                         // separator follows the phone's settings.
-                        var createMessage = await webapi.CreateItemCounting(App.CountingPageViewModel.SelectedItemLocation?.Id, txtBarcode.Text, Convert.ToDecimal(txtStockQuantity.Text));
+                        var createMessage = await webapi.CreateItemCounting(App.CountingPageViewModel.SelectedItemLocation?.Id, txtBarcode.Text, decimal.Parse(txtStockQuantity.Text));
 
                         Device.BeginInvokeOnMainThread(async () => 
                         {
