@@ -177,7 +177,7 @@ namespace AlveNex.Host
         }
 
         /// <summary>
-        /// Application.Properties, kept as JSON in a file in the ALVENEX_DATA folder.
+        /// Application.Properties, kept as JSON in a file in the app data folder (ALVENEX_DATA).
         /// </summary>
         private class PropertiesFile : IDeserializer
         {
@@ -185,12 +185,7 @@ namespace AlveNex.Host
 
             private static string FilePath
             {
-                get
-                {
-                    var folder = Environment.GetEnvironmentVariable("ALVENEX_DATA")
-                        ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlveNex");
-                    return Path.Combine(folder, "properties.json");
-                }
+                get { return Path.Combine(Xamarin.Essentials.FileSystem.AppDataDirectory, "properties.json"); }
             }
 
             public Task<IDictionary<string, object>> DeserializePropertiesAsync()

@@ -1,6 +1,7 @@
-// Stand-in for the phone's app info and key store (the Xamarin.Essentials package, whose netstandard
-// build throws for both). AppInfo reads the running program's assembly version; SecureStorage keeps
-// its values in a file in the ALVENEX_DATA folder, so a stored value outlives a restart.
+// Stand-in for the phone's app info, app data folder and key store (the Xamarin.Essentials package,
+// whose netstandard build throws for them). AppInfo reads the running program's assembly version;
+// the app data folder is ALVENEX_DATA; SecureStorage keeps its values in a file there, so a stored
+// value outlives a restart.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -28,18 +29,28 @@ namespace Xamarin.Essentials
         }
     }
 
+    public static class FileSystem
+    {
+        /// <summary>
+        /// ALVENEX_DATA, else a folder under the user's local application data.
+        /// </summary>
+        public static string AppDataDirectory
+        {
+            get
+            {
+                return Environment.GetEnvironmentVariable("ALVENEX_DATA")
+                    ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlveNex");
+            }
+        }
+    }
+
     public static class SecureStorage
     {
         private static readonly object _lock = new object();
 
         private static string FilePath
         {
-            get
-            {
-                var folder = Environment.GetEnvironmentVariable("ALVENEX_DATA")
-                    ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AlveNex");
-                return Path.Combine(folder, "securestorage.json");
-            }
+            get { return Path.Combine(FileSystem.AppDataDirectory, "securestorage.json"); }
         }
 
         private static Dictionary<string, string> Read()
