@@ -1,6 +1,7 @@
 // Stand-in for the phone's Xamarin.Forms platform, which can't be had here. It does the platform's
 // part and no more: a UI thread that runs the main-thread queue, timers, named font sizes, system
-// resources, Application.Properties kept in a file in ALVENEX_DATA, alerts printed as
+// resources, Application.Properties kept in a file in ALVENEX_DATA, the app's isolated store (where
+// UriImageSource keeps its image cache) in the same folder, alerts printed as
 // "ALERT title: message" and answered with their first button, toasts printed as "TOAST message",
 // and Appearing and Disappearing sent as pages are pushed and popped.
 using System;
@@ -163,7 +164,7 @@ namespace AlveNex.Host
             public string GetMD5Hash(string input) => throw new NotSupportedException();
             public Color GetNamedColor(string name) => throw new NotSupportedException();
             public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken) => throw new NotSupportedException();
-            public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException();
+            public IIsolatedStorageFile GetUserStoreForApplication() => new AppDataStore();
             public void OpenUriAction(Uri uri) => throw new NotSupportedException();
             public void QuitApplication() => throw new NotSupportedException();
         }
@@ -208,6 +209,29 @@ namespace AlveNex.Host
                     return Task.CompletedTask;
                 }
             }
+        }
+
+        /// <summary>
+        /// The app's isolated store: paths within the app data folder (ALVENEX_DATA).
+        /// </summary>
+        private class AppDataStore : IIsolatedStorageFile
+        {
+            private static string FullPath(string path)
+            {
+                return Path.Combine(Xamarin.Essentials.FileSystem.AppDataDirectory, path);
+            }
+
+            public Task CreateDirectoryAsync(string path)
+            {
+                Directory.CreateDirectory(FullPath(path));
+                return Task.CompletedTask;
+            }
+
+            public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(FullPath(path)));
+            public Task<bool> GetFileExistsAsync(string path) => Task.FromResult(File.Exists(FullPath(path)));
+            public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) => Task.FromResult(new DateTimeOffset(File.GetLastWriteTimeUtc(FullPath(path))));
+            public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) => OpenFileAsync(path, mode, access, FileShare.None);
+            public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share) => Task.FromResult<Stream>(new FileStream(FullPath(path), mode, access, share));
         }
 
         private class Toast : IMessage

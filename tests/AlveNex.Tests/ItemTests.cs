@@ -82,7 +82,7 @@ namespace AlveNex.Tests
         }
 
         [Fact]
-        public async Task NewItemIsCreatedWithItsCategoryAndPhoto()
+        public async Task NewItemIsCreatedWithItsCategoryAndPhotoWhichItsLookupShows()
         {
             var photo = Path.GetTempFileName();
             File.WriteAllBytes(photo, new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 });
@@ -109,6 +109,10 @@ namespace AlveNex.Tests
             Assert.Equal(new[] { 21 }, CategoryIds(item));
             var image = Api<List<ItemImage>>($"v1/items/{item.Id}/images").Single();
             Assert.Equal(File.ReadAllBytes(photo), await new HttpClient().GetByteArrayAsync(image.Uri));
+
+            Search(page, sku, 2);
+            WaitFor(() => page.FindByName<FlexLayout>("ItemImageContainer").Children
+                .Select(i => (((Image)i).Source as UriImageSource)?.Uri).SequenceEqual(new[] { new Uri(image.Uri) }));
         }
 
         [Fact]
