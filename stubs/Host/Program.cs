@@ -86,14 +86,17 @@ namespace AlveNex.Host
         private static List<object> Controls(Page page)
         {
             return page.ToolbarItems.Cast<object>()
-                .Concat(Walk(page).Where(e => e is Label || e is InputView || e is Button || e is Picker || e is Image
+                .Concat(Descendants(page).Where(e => e is Label || e is InputView || e is Button || e is Picker || e is Image
                     || e is ActivityIndicator indicator && indicator.IsRunning))
                 .ToList();
         }
 
-        private static IEnumerable<Element> Walk(Element element)
+        /// <summary>
+        /// The element's descendants in the order they stand, each one before its own children.
+        /// </summary>
+        public static IEnumerable<Element> Descendants(Element element)
         {
-            return ((IElementController)element).LogicalChildren.SelectMany(child => Walk(child).Prepend(child));
+            return ((IElementController)element).LogicalChildren.SelectMany(child => Descendants(child).Prepend(child));
         }
 
         private static bool Hidden(Element element)

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -137,21 +136,16 @@ namespace AlveNex.Tests
             WaitFor(() => Output.Contains(line));
         }
 
-        public static IEnumerable<Element> Descendants(Element element)
-        {
-            return ((IElementController)element).LogicalChildren.SelectMany(child => Descendants(child).Prepend(child));
-        }
-
         public static Button ButtonOf(Page page, string text)
         {
-            return Descendants(page).OfType<Button>().First(b => b.Text == text);
+            return Program.Descendants(page).OfType<Button>().First(b => b.Text == text);
         }
 
         public static void TapCamera(Page page)
         {
             OnUi(() =>
             {
-                var image = Descendants(page).OfType<Image>().First(i => i.GestureRecognizers.Count > 0);
+                var image = Program.Descendants(page).OfType<Image>().First(i => i.GestureRecognizers.Count > 0);
                 ((TapGestureRecognizer)image.GestureRecognizers[0]).SendTapped(image);
             });
         }
