@@ -12,6 +12,7 @@ namespace AlveNex
     public partial class CountingPage : ContentPage
     {
         QuavizaWebApi webapi = new QuavizaWebApi();
+        Task lookup = Task.CompletedTask;
 
         public CountingPage()
         {
@@ -68,10 +69,11 @@ namespace AlveNex
 
             Navigation.PushAsync(zXingScannerPage);
 
-            // The handler is attached after the push, and each tap creates a new scanner page. A
-            // scan that fires more than once can queue more than one PopAsync.
+            // The handler is attached after the push, and each tap creates a new scanner page. The
+            // first result stops scanning, so a code that stays in view queues only one PopAsync.
             zXingScannerPage.OnScanResult += (result) => 
             {
+                zXingScannerPage.IsScanning = false;
                 Device.BeginInvokeOnMainThread(async () => 
                 {
                     await Navigation.PopAsync();
@@ -83,15 +85,14 @@ namespace AlveNex
 
         void BtnSaveCounting_Clicked(object sender, EventArgs args)
         {
-            // IsCreatingCounting is checked and set inside the background task, so a second tap
-            // that arrives before the first task sets it gets past the check; the guard only stops
-            // taps made while a save is already running.
+            // IsCreatingCounting is checked and set here on the UI thread, and released on it, so a
+            // second tap is stopped until the first save has ended and cleared its fields.
+            var isCreatingCounting = App.IsCreatingCounting;
+            App.IsCreatingCounting = true;
             Task.Run(async () =>
             {
-                if (App.IsCreatingCounting == false)
+                if (isCreatingCounting == false)
                 {
-                    App.IsCreatingCounting = true;
-
                     try
                     {
                         if (App.CountingPageViewModel.SelectedItemLocation == null)
@@ -128,9 +129,6 @@ namespace AlveNex
                             
                         });
 
-                        // The UI update above is only queued, so the guard is released before the
-                        // fields are cleared; a new save can start while the old values are still
-                        // on screen.
                         return;
                     }
                     catch
@@ -140,8 +138,9 @@ namespace AlveNex
                     finally
                     {
                         // Runs on every exit path, including the early returns for a missing
-                        // location or item, so the guard is always released.
-                        App.IsCreatingCounting = false;
+                        // location or item, so the guard is always released; it is queued after
+                        // the UI update above.
+                        Device.BeginInvokeOnMainThread(() => App.IsCreatingCounting = false);
                     }
                 }
                 else
@@ -152,13 +151,12 @@ namespace AlveNex
         }
 
         /// <summary>
-        /// Every keystroke starts its own search task, and the tasks are not cancelled or ordered.
-        /// A slower reply to an earlier prefix can overwrite SelectedItem after a later one, so the
-        /// name and history shown may not match the final text.
+        /// Every keystroke starts its own search task, and each task runs after the one before it,
+        /// so the name and history of the final text are shown last.
         /// </summary>
         void TxtBarcode_TextChanged(object sender, TextChangedEventArgs e)
         {
-            Task.Run(async () => 
+            lookup = lookup.ContinueWith(async _ => 
             {
                 List<ItemCounting> itemCountings = null;
                 var barcodeSearch = e.NewTextValue;
@@ -213,8 +211,6 @@ namespace AlveNex
                 });
                 
 
-                // This reads the shared SelectedItem again after an await, so another keystroke's
-                // task may have changed it in between.
                 if (App.CountingPageViewModel.SelectedItem != null)
                 {
                     try
@@ -235,7 +231,7 @@ namespace AlveNex
 
                                 //rows
 
-                                foreach (var itemCounting in itemCountings.OrderByDescending(m => m.Date.Value))
+                                foreach (var itemCounting in itemCountings.OrderByDescending(m => m.Date))
                                 {
                                     itemCountingsGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                                     itemCountingsGrid.Children.Add(new Label { Text = itemCounting.Date?.ToString("dd-MM-yyyy HH:mm:ss") ?? "" }, 0, rownr);
@@ -260,7 +256,7 @@ namespace AlveNex
                     }
                 }
 
-            });
+            }).Unwrap();
 
         }
 

@@ -26,14 +26,18 @@ namespace AlveNex
            ? 110
            : 55;
         private QuavizaWebApi webapi = new QuavizaWebApi();
+        private Task lookup;
 
         public CreateEditItemPage()
         {
             InitializeComponent();
             this.BindingContext = App.CreateEditItemViewModel;
-            // Categories are loaded in the background so the constructor does not block. Pickers
-            // built before the load finishes read whatever list is there at that moment.
-            Task.Run(async () =>
+            // A new page's form is empty, so it starts with no item either: saving a form typed
+            // without a search creates an item instead of overwriting the one last looked up.
+            App.CreateEditItemViewModel.SelectedItem = null;
+            // Categories are loaded in the background so the constructor does not block. Lookups
+            // run after the load, so their pickers get the whole list.
+            lookup = Task.Run(async () =>
             {
                 try
                 {
@@ -84,8 +88,10 @@ namespace AlveNex
             Navigation.PushAsync(scanner);
             // The result arrives off the UI thread, so the scanner page is popped and the text is
             // set on the main thread. Setting the text triggers the same search as typing would.
+            // The first result stops scanning, so a code that stays in view pops the page once.
             scanner.OnScanResult += (result) =>
             {
+                scanner.IsScanning = false;
                 Xamarin.Forms.Device.BeginInvokeOnMainThread(async () =>
                 {
                     await Navigation.PopAsync();
@@ -120,7 +126,11 @@ namespace AlveNex
             var path = file.AlbumPath;
             // Copy the photo into memory now, because the MediaFile is disposed once the preview
             // source has read it. Save uploads these bytes for images marked IsNew.
-            var bits = ReadFully(file.GetStream());
+            byte[] bits;
+            using (var stream = file.GetStream())
+            {
+                bits = ReadFully(stream);
+            }
             ExtendedImage image = new ExtendedImage
             {
                 WidthRequest = imageDimension,
@@ -155,10 +165,10 @@ namespace AlveNex
 
         private void SearchItemEntry_TextChanged(object sender, TextChangedEventArgs e)
         {
-            // The lookup runs off the UI thread for every keystroke or scan. Any failure,
-            // including an unknown barcode, leaves SelectedItem null, so the page falls into the
-            // "Ukendt vare" create branch.
-            Task.Run(async () =>
+            // The lookup runs off the UI thread for every keystroke or scan, each after the one
+            // before it. Any failure, including an unknown barcode, leaves SelectedItem null, so
+            // the page falls into the "Ukendt vare" create branch.
+            lookup = lookup.ContinueWith(async _ =>
             {
                 string barcodeSearch = e.NewTextValue;
 
@@ -254,7 +264,7 @@ namespace AlveNex
                         await DisplayAlert("Fejl", ex.Message, "OK");
                     }
                 });
-            });
+            }).Unwrap();
         }
         private void AddItemCategoryPicker(ItemCategory selectedItemCategory)
         {
@@ -390,8 +400,9 @@ namespace AlveNex
                         await webapi.UpdateItem(itemId, ItemNoEntry.Text, ItemNameEntry.Text, ItemDescriptionEditor.Text, price, stockQuantityChange);
                     }
 
-                    // Check if we have some categories selected:
-                    foreach (View element in ItemCategoryContainer.Children)
+                    // Check if we have some categories selected. ToList takes a snapshot, as for the
+                    // images below:
+                    foreach (View element in ItemCategoryContainer.Children.ToList())
                     {
                         ExtendedPicker picker = element as ExtendedPicker;
                         if (picker != null)
@@ -439,7 +450,7 @@ namespace AlveNex
                                 if (img == false)
                                 {
                                     operationCompleted = false;
-                                    await DisplayAlert("Fejl", "Der opstod en fejl under billede oploaden", "OK");
+                                    Xamarin.Forms.Device.BeginInvokeOnMainThread(async () => await DisplayAlert("Fejl", "Der opstod en fejl under billede oploaden", "OK"));
                                 }
                                 else
                                 {
@@ -463,14 +474,15 @@ namespace AlveNex
                             ItemStockQuantityChangeEntry.Text = "";
                             ItemImageContainer.Children.Clear();
                             ItemCategoryContainer.Children.Clear();
+                            App.CreateEditItemViewModel.SelectedItem = null;
                         });
                     }
                 }
                 catch (Exception ex)
                 {
-                    // Save errors are shown, and IsLoading is still reset below because the
-                    // exception is caught here.
-                    await DisplayAlert("Fejl", ex.Message, "OK");
+                    // Save errors are shown on the UI thread, and IsLoading is still reset below
+                    // because the exception is caught here.
+                    Xamarin.Forms.Device.BeginInvokeOnMainThread(async () => await DisplayAlert("Fejl", ex.Message, "OK"));
                 }
                 App.CreateEditItemViewModel.IsLoading = false;
             });

@@ -24,7 +24,7 @@ namespace AlveNex
                 if (!App.IsUserLoggedIn)
                 {
                     var result = string.IsNullOrEmpty(App.Username) || string.IsNullOrEmpty(App.Password)
-                        ? new Models.LoginResult { IsSucceed = false } : LoginManager.Instance.ValidateLogin(App.Username, App.Password).ConfigureAwait(false).GetAwaiter().GetResult();
+                        ? new Models.LoginResult { IsSucceed = false } : await LoginManager.Instance.ValidateLogin(App.Username, App.Password);
 
                     // On failure the login page is pushed over the dashboard, and the title and
                     // version below are still set underneath it.

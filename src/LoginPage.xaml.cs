@@ -21,9 +21,7 @@ namespace AlveNex
         {
             try
             {
-                // The login result is awaited synchronously, so this handler blocks until
-                // validation ends.
-                var result = LoginManager.Instance.ValidateLogin(username.Text, password.Text).ConfigureAwait(false).GetAwaiter().GetResult();
+                var result = await LoginManager.Instance.ValidateLogin(username.Text, password.Text);
                 if (result.IsSucceed == true)
                 {
                     // Popping returns to the page beneath, which runs its OnAppearing again.

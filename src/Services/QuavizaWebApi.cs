@@ -246,9 +246,7 @@ namespace AlveNex.Services
             {
                 _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", App.JWT);
 
-                // The sku is appended without URL encoding, so characters such as & or # would
-                // change the query.
-                var response = _client.GetAsync($"v1/itemcountings?sku=" + sku).ConfigureAwait(false).GetAwaiter().GetResult();
+                var response = _client.GetAsync($"v1/itemcountings?sku=" + Uri.EscapeDataString(sku)).ConfigureAwait(false).GetAwaiter().GetResult();
                 if (response.IsSuccessStatusCode)
                 {
                     return JsonConvert.DeserializeObject<List<ItemCounting>>(response.Content.ReadAsStringAsync().GetAwaiter().GetResult());

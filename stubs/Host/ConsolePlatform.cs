@@ -2,8 +2,9 @@
 // part and no more: a UI thread that runs the main-thread queue, timers, named font sizes, system
 // resources, Application.Properties kept in a file in ALVENEX_DATA, the app's isolated store (where
 // UriImageSource keeps its image cache) in the same folder, alerts printed as
-// "ALERT title: message" and answered with their first button, toasts printed as "TOAST message",
-// and Appearing and Disappearing sent as pages are pushed and popped.
+// "ALERT title: message" and answered with their first button (an alert raised off the UI thread
+// throws, as a phone's dialog does), toasts printed as "TOAST message", and Appearing and
+// Disappearing sent as pages are pushed and popped.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -40,6 +41,10 @@ namespace AlveNex.Host
                 DependencyService.Register<IMessage, Toast>();
                 MessagingCenter.Subscribe<Page, AlertArguments>(_queue, Page.AlertSignalName, (page, alert) =>
                 {
+                    if (Device.IsInvokeRequired)
+                    {
+                        throw new InvalidOperationException("An alert can only be shown from the UI thread");
+                    }
                     Console.WriteLine($"ALERT {alert.Title}: {alert.Message}");
                     alert.SetResult(alert.Accept != null);
                 });

@@ -32,20 +32,36 @@ namespace AlveNex.Tests
             Assert.Equal(new[] { "1: Baglokale", "1: Butik", "2: Vindue", "3: Lager", "4: Kælder" }, OnUi(() => picker.Items.ToArray()));
             var before = CountingsOf1001();
 
+            // 1002's history holds an undated counting, which is listed last.
             OnUi(() =>
             {
                 picker.SelectedIndex = 1;
-                barcode.Text = "5701234567892";
+                barcode.Text = "1002";
+            });
+            WaitFor(() => page.FindByName<Label>("lblItemName").Text == "Regnjakke - 1002" && history.Children.Count == 10);
+            Assert.Equal(new[] { "01-12-2026 09:30:00", "2: Vindue", "Anna Jensen", "1", "", "1: Butik" },
+                OnUi(() => history.Children.OfType<Label>().Skip(2).Take(6).Select(l => l.Text).ToArray()));
+
+            // A code typed key by key: the last text's item and history are what stays.
+            OnUi(() =>
+            {
+                for (int i = 1; i <= 13; i++)
+                {
+                    barcode.Text = "5701234567892".Substring(0, i);
+                }
             });
             WaitFor(() => page.FindByName<Label>("lblItemName").Text == "Jeans - 1001" && history.Children.Count == 2 + 4 * before);
             Assert.Contains(OnUi(() => history.Children.OfType<Label>().Select(l => l.Text).ToList()), text => text == "3: Lager");
 
+            // A double tap on Gem stores one counting.
             OnUi(() =>
             {
                 quantity.Text = "2";
                 page.FindByName<Button>("btnSaveCounting").SendClicked();
+                page.FindByName<Button>("btnSaveCounting").SendClicked();
             });
 
+            WaitForOutput("ALERT Fejl: Vent venligst...");
             WaitForOutput("TOAST Optælling oprettet");
             WaitFor(() => barcode.Text == "" && quantity.Text == "");
             var countings = Api<List<ItemCounting>>("v1/itemcountings?sku=1001");

@@ -17,9 +17,15 @@ namespace AlveNex.Tests
 
             TapCamera(page);
             WaitFor(() => Current(app) is ZXingScannerPage);
-            OnUi(() => ((ZXingScannerPage)Current(app)).ReadCode("1001"));
+            // The code stays in view for two frames.
+            OnUi(() =>
+            {
+                ((ZXingScannerPage)Current(app)).ReadCode("1001");
+                ((ZXingScannerPage)Current(app)).ReadCode("1001");
+            });
 
             WaitFor(() => Current(app) == page && page.FindByName<Entry>(barcodeEntry).Text == "1001");
+            Assert.Same(page, OnUi(() => Current(app)));
         }
     }
 }
