@@ -37,7 +37,7 @@ namespace AlveNex.Tests
         private static void Save(CreateEditItemPage page)
         {
             OnUi(() => ButtonOf(page, "Gem").SendClicked());
-            WaitFor(() => page.FindByName<Entry>("SearchItemEntry").Text == "" && !App.CreateEditItemViewModel.IsLoading);
+            WaitFor(() => page.FindByName<Entry>("ItemNoEntry").Text == "" && !App.CreateEditItemViewModel.IsLoading);
         }
 
         private static Item Find(string sku)
@@ -113,6 +113,37 @@ namespace AlveNex.Tests
             Search(page, sku, 2);
             WaitFor(() => page.FindByName<FlexLayout>("ItemImageContainer").Children
                 .Select(i => (((Image)i).Source as UriImageSource)?.Uri).SequenceEqual(new[] { new Uri(image.Uri) }));
+        }
+
+        [Fact]
+        public void FormTypedWithoutASearchCreatesNewItemsAndRefusesAnExistingNumber()
+        {
+            var app = SignedIn();
+            Search(Open<CreateEditItemPage>(app, "btnGotoCreateEditItemPage"), "1001", 2);
+            OnUi(() => app.MainPage.SendBackButtonPressed());
+            WaitFor(() => Current(app) is DashboardPage);
+            var page = Open<CreateEditItemPage>(app, "btnGotoCreateEditItemPage");
+            var skus = new[] { "T" + Guid.NewGuid().ToString("N").Substring(0, 8), "T" + Guid.NewGuid().ToString("N").Substring(0, 8) };
+
+            foreach (var sku in skus)
+            {
+                OnUi(() =>
+                {
+                    page.FindByName<Entry>("ItemNoEntry").Text = sku;
+                    page.FindByName<Entry>("ItemNameEntry").Text = "Hue";
+                });
+                Save(page);
+            }
+            Assert.Equal("Jeans", Find("1001").Name);
+            Assert.Equal(skus, skus.Select(sku => Find(sku).Sku));
+
+            OnUi(() =>
+            {
+                page.FindByName<Entry>("ItemNoEntry").Text = "1001";
+                ButtonOf(page, "Gem").SendClicked();
+            });
+            WaitForOutput("ALERT Fejl: Create item failed");
+            WaitFor(() => !App.CreateEditItemViewModel.IsLoading);
         }
 
         [Fact]
