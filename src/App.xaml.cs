@@ -123,9 +123,7 @@ namespace AlveNex
         {
             InitializeComponent();
 
-            var _nav = new DashboardPage();
-
-            MainPage = new NavigationPage(_nav); // init first page
+            MainPage = new NavigationPage(new DashboardPage()); // init first page
 
         }
         protected override void OnStart()
