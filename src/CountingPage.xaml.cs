@@ -110,11 +110,11 @@ namespace AlveNex
                         // or untouched quantity field, and the catch shows the generic error alert
                         // instead. It parses with the device's current culture, so the decimal
                         // separator follows the phone's settings.
-                        var createMessage = await webapi.CreateItemCounting(App.CountingPageViewModel.SelectedItemLocation?.Id, txtBarcode.Text, decimal.Parse(txtStockQuantity.Text));
+                        var isCreated = await webapi.CreateItemCounting(App.CountingPageViewModel.SelectedItemLocation?.Id, txtBarcode.Text, decimal.Parse(txtStockQuantity.Text));
 
                         Device.BeginInvokeOnMainThread(async () => 
                         {
-                            if (createMessage)
+                            if (isCreated)
                             {
                                 txtBarcode.Text = "";
                                 txtStockQuantity.Text = "";

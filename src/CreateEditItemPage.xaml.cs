@@ -438,16 +438,16 @@ namespace AlveNex
                     }
                     // ToList takes a snapshot, so the container can change during the awaited
                     // uploads without breaking the loop.
-                    var image = ItemImageContainer.Children.Where(m => m.GetType() == typeof(ExtendedImage)).ToList();
-                    foreach (View element in image)
+                    var images = ItemImageContainer.Children.Where(m => m.GetType() == typeof(ExtendedImage)).ToList();
+                    foreach (View element in images)
                     {
                         ExtendedImage extendedImage = element as ExtendedImage;
                         if (extendedImage != null)
                         {
                             if (extendedImage.IsNew)
                             {
-                                var img = await webapi.AddItemImage(itemId, extendedImage.Data);
-                                if (img == false)
+                                var isUploaded = await webapi.AddItemImage(itemId, extendedImage.Data);
+                                if (isUploaded == false)
                                 {
                                     operationCompleted = false;
                                     Xamarin.Forms.Device.BeginInvokeOnMainThread(async () => await DisplayAlert("Fejl", "Der opstod en fejl under billede oploaden", "OK"));
