@@ -40,6 +40,14 @@ namespace AlveNex.Tests
             WaitFor(() => page.FindByName<Entry>("ItemNoEntry").Text == "" && !App.CreateEditItemViewModel.IsLoading);
         }
 
+        /// <summary>
+        /// A number no seeded or earlier test item has.
+        /// </summary>
+        private static string NewSku()
+        {
+            return "T" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        }
+
         private static Item Find(string sku)
         {
             return Api<List<Item>>("v1/items/search", new ItemSearch { Barcode = sku }).Single();
@@ -86,7 +94,7 @@ namespace AlveNex.Tests
         {
             var photo = Path.GetTempFileName();
             File.WriteAllBytes(photo, new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 });
-            var sku = "T" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var sku = NewSku();
             var page = OpenWithCategories();
             Environment.SetEnvironmentVariable("ALVENEX_CAMERA_PHOTO", photo);
             var picker = Search(page, sku, 1)[0];
@@ -123,7 +131,7 @@ namespace AlveNex.Tests
             OnUi(() => app.MainPage.SendBackButtonPressed());
             WaitFor(() => Current(app) is DashboardPage);
             var page = Open<CreateEditItemPage>(app, "btnGotoCreateEditItemPage");
-            var skus = new[] { "T" + Guid.NewGuid().ToString("N").Substring(0, 8), "T" + Guid.NewGuid().ToString("N").Substring(0, 8) };
+            var skus = new[] { NewSku(), NewSku() };
 
             foreach (var sku in skus)
             {
